@@ -41,7 +41,7 @@ namespace ValheimUtilsByAi.Features
       if (startup == null)
         return;
       // The same line is always removed before adding, so calling Apply again never doubles it.
-      var line = "\n" + $"{Plugin.Name} {Plugin.Version} ({Chainloader.PluginInfos.Count} mods)";
+      var line = "\n" + $"{MyPluginInfo.PLUGIN_NAME} {MyPluginInfo.PLUGIN_VERSION} ({Chainloader.PluginInfos.Count} mods)";
       var label = startup.m_versionLabel;
       label.text = label.text.Replace(line, "") + (_enabled.Value ? line : "");
       if (_button != null)

@@ -63,7 +63,7 @@ internal static class SortItems {
         bool inChest = firstRow == 0;
         // partial stacks are merged first <br/>
         // then the slots of the stacks that stay are marked taken
-        QuickStack.MergeStacks(inventory, item => !stays(item) && canGive(item), _ => inChest || !stays(item));
+        QuickStack.MergeStacks(inventory, item => !stays(item) && canGive(item), item => inChest || !stays(item));
         int cols = inventory.GetWidth();
         int height = rows;
         bool[,] occupied = new bool[cols, height];

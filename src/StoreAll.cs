@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
-using ValheimUtilsByAi.Internal;
 
 namespace ValheimUtilsByAi.Features;
 
@@ -28,9 +27,8 @@ internal static class StoreAll
         var container = QuickStack.OpenChest();
         if (player != null && container != null)
         {
-            // The last argument is passed as 0; the helper decides which slots are kept back, so
-            // the hotbar, equipped and liked exclusions rest on it.
-            QuickStack.Store(player, new List<Inventory> { container.GetInventory() }, 0);
+            // Everything moves; Store itself keeps back the hotbar, equipped and liked items.
+            QuickStack.Store(player, new List<Inventory> { container.GetInventory() }, 0, everything: true);
         }
     }
 

@@ -5,7 +5,6 @@ using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using ValheimUtilsByAi.Internal;
 
 namespace ValheimUtilsByAi.Features;
 

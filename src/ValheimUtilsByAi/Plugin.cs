@@ -69,7 +69,7 @@ namespace ValheimUtilsByAi
             Features.StackableCrystalWalls.Bind(Config);
             Features.ProtectCrops.Bind(Config);
             Features.NoLavaRocks.Bind(Config);
-            Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, "mh.ValheimUtilsByAi");
+            new Harmony("mh.ValheimUtilsByAi").PatchAll(typeof(Plugin).Assembly);
             Log.LogInfo("ValheimUtilsByAi 0.0.33 loaded");
         }
     }
