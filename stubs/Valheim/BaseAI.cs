@@ -27,7 +27,7 @@ public class BaseAI : MonoBehaviour
         m_idleSound.Create(transform.position, Quaternion.identity);
     }
 
-    // Walks toward the point; true once within dist of it (on the ground plane).
+    // Walks toward the point at its speed (never past it); true once within dist of it (on the ground plane).
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         Vector3 to = point - transform.position;
@@ -37,7 +37,7 @@ public class BaseAI : MonoBehaviour
         {
             return true;
         }
-        float step = Mathf.Min(MoveSpeed * (run ? 2f : 1f) * dt, distance - dist);
+        float step = Mathf.Min(MoveSpeed * (run ? 2f : 1f) * dt, distance);
         transform.position += to / distance * step;
         return distance - step <= dist;
     }

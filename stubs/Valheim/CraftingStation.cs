@@ -64,9 +64,16 @@ public class CraftingStation : MonoBehaviour
         return m_attachedExtensions;
     }
 
-    public int GetExtentionCount(bool checkExtensions = true) => GetExtensions().Count;
+    // The extensions found at the last count (without destroyed ones when checked); it does not count
+    // again, so a GetExtensions patch may call it.
+    public int GetExtentionCount(bool checkExtensions = true) =>
+        checkExtensions ? m_attachedExtensions.FindAll(extension => extension != null).Count : m_attachedExtensions.Count;
 
-    public int GetLevel(bool checkExtensions = true) => 1 + GetExtentionCount(checkExtensions);
+    public int GetLevel(bool checkExtensions = true)
+    {
+        GetExtensions();
+        return 1 + GetExtentionCount(checkExtensions);
+    }
 
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
 

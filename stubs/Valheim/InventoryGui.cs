@@ -285,15 +285,16 @@ public class InventoryGui : MonoBehaviour
 
     private int CraftAmount() => m_multiCrafting ? m_multiCraftAmount : 1;
 
-    // Queues the selected recipe when the player has what it needs.
+    // The craft button: queues the selected recipe when the panel, drawn as the button is pressed, shows it
+    // craftable (m_canCraft).
     public void OnCraftPressed()
     {
         Player player = Player.m_localPlayer;
         Recipe recipe = m_selectedRecipe.Recipe;
         if (player == null || recipe == null || m_craftTimer >= 0f)
             return;
-        int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
-        if (!player.HaveRequirements(recipe, false, quality, CraftAmount()))
+        UpdateRecipe(player, 0f);
+        if (!m_canCraft)
             return;
         m_craftRecipe = recipe;
         m_craftUpgradeItem = m_selectedRecipe.ItemData;

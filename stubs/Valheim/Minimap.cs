@@ -278,8 +278,8 @@ public class Minimap : MonoBehaviour
         return package.GetArray();
     }
 
-    // Merges shared map data in: its explored pixels, and the pins of others not already on the map.
-    // Returns whether anything was added.
+    // Merges shared map data in: its explored pixels, and the pins of others not already on the map; a hidden
+    // icon filter of an added pin's type is switched back on so the pin shows. Returns whether anything was added.
     public bool AddSharedMapData(byte[] dataArray)
     {
         var package = new ZPackage(dataArray);
@@ -309,6 +309,10 @@ public class Minimap : MonoBehaviour
                 continue;
             }
             AddPin(pos, type, name, true, isChecked, owner, new PlatformUserID(author));
+            if (!m_visibleIconTypes[(int)type])
+            {
+                ToggleIconFilter(type);
+            }
             changed = true;
         }
         return changed;

@@ -295,9 +295,17 @@ public class Player : Humanoid
         Piece piece = GetSelectedPiece();
         m_placementStatus = piece != null && HaveRequirements(piece, RequirementMode.CanBuild)
             ? PlacementStatus.Valid : PlacementStatus.Invalid;
+        // No building in a no-build location; an extension needs its station within its range.
+        Vector3 position = m_placementGhost.transform.position;
+        StationExtension extension = m_placementGhost.GetComponent<StationExtension>();
+        if (m_placementStatus == PlacementStatus.Valid && Location.IsInsideNoBuildLocation(position))
+            m_placementStatus = PlacementStatus.NoBuildZone;
+        else if (m_placementStatus == PlacementStatus.Valid && extension != null && extension.FindClosestStationInRange(position) == null)
+            m_placementStatus = PlacementStatus.ExtensionMissingStation;
     }
 
-    // Attack places the selected piece where the ghost is; Remove removes the hovered piece.
+    // Attack places the selected piece where the ghost is; releasing Remove removes the hovered piece (unless
+    // something blocked removal for that press).
     public void UpdatePlacement(bool takeInput, float dt)
     {
         if (!InPlaceMode() || !takeInput)
@@ -305,10 +313,12 @@ public class Player : Humanoid
         if (ZInput.GetButtonDown("Attack"))
         {
             Piece piece = GetSelectedPiece();
-            if (piece != null && m_placementGhost != null && HaveRequirements(piece, RequirementMode.CanBuild))
+            // Only where the last ghost update found the placement valid.
+            if (piece != null && m_placementGhost != null && m_placementStatus == PlacementStatus.Valid
+                && HaveRequirements(piece, RequirementMode.CanBuild))
                 PlacePiece(piece);
         }
-        else if (ZInput.GetButtonDown("Remove") && !m_blockRemove)
+        else if (ZInput.GetButtonUp("Remove") && !m_blockRemove)
         {
             RemovePiece();
         }
@@ -334,6 +344,8 @@ public class Player : Humanoid
         if (piece == null || !piece.CanBeRemoved())
             return false;
         m_lastToolUseTime = Time.time;
+        // The removed piece refunds its build cost.
+        piece.DropResources();
         ZNetView view = piece.GetComponent<ZNetView>();
         if (view != null && ZNetScene.instance != null)
             ZNetScene.instance.Destroy(piece.gameObject);
