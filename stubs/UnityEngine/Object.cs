@@ -133,7 +133,7 @@ namespace UnityEngine
                         copy.Add(Remap(item, map));
                     return copy;
                 // Plain [Serializable] classes are serialized data too: each copy gets its own.
-                case not null when value.GetType().IsClass && value.GetType().IsSerializable && value.GetType().Namespace?.StartsWith("System") != true:
+                case not null when value.GetType().IsClass && value.GetType().IsDefined(typeof(SerializableAttribute), false) && value.GetType().Namespace?.StartsWith("System") != true:
                     object clone = MemberwiseCloneMethod.Invoke(value, null);
                     for (Type t = value.GetType(); t != null; t = t.BaseType)
                         foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
