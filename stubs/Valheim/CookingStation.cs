@@ -2,6 +2,7 @@
 // the owner's updates cook raw items into their product and then into the overcooked item.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class CookingStation : MonoBehaviour
@@ -66,22 +67,7 @@ public class CookingStation : MonoBehaviour
         return -1;
     }
 
-    public ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (ItemConversion conversion in m_conversion)
-        {
-            if (conversion.m_from == null)
-            {
-                continue;
-            }
-            ItemDrop.ItemData item = inventory.GetItem(conversion.m_from.m_itemData.m_shared.m_name, -1, false);
-            if (item != null)
-            {
-                return item;
-            }
-        }
-        return null;
-    }
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) => inventory.FirstOf(m_conversion.Select(c => c.m_from));
 
     public ItemConversion GetItemConversion(string itemName)
     {

@@ -2,6 +2,7 @@
 // until the fermentation time has passed; then tapping it gives the product.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class Fermenter : MonoBehaviour
@@ -58,22 +59,7 @@ public class Fermenter : MonoBehaviour
         UpdateCover(1f);
     }
 
-    public ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (ItemConversion conversion in m_conversion)
-        {
-            if (conversion.m_from == null)
-            {
-                continue;
-            }
-            ItemDrop.ItemData item = inventory.GetItem(conversion.m_from.m_itemData.m_shared.m_name, -1, false);
-            if (item != null)
-            {
-                return item;
-            }
-        }
-        return null;
-    }
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) => inventory.FirstOf(m_conversion.Select(c => c.m_from));
 
     public bool IsDone()
     {

@@ -62,6 +62,10 @@ public class Inventory
         return count;
     }
 
+    // The first item of the first listed kind that this inventory holds (a station's inputs, in their order).
+    internal ItemDrop.ItemData FirstOf(IEnumerable<ItemDrop> kinds) =>
+        kinds.Where(kind => kind != null).Select(kind => GetItem(kind.m_itemData.m_shared.m_name)).FirstOrDefault(item => item != null);
+
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
     {
         foreach (ItemDrop.ItemData item in m_inventory)

@@ -1,6 +1,7 @@
 // Stand-in for the game's Smelter (kiln, furnace, spinning wheel, windmill...): a queue of ore and an amount of
 // fuel kept in its ZDO; each update the owner turns one queued ore into its product.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class Smelter : MonoBehaviour
@@ -90,22 +91,7 @@ public class Smelter : MonoBehaviour
         drop.SetStack(stack);
     }
 
-    public ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (ItemConversion conversion in m_conversion)
-        {
-            if (conversion.m_from == null)
-            {
-                continue;
-            }
-            ItemDrop.ItemData item = inventory.GetItem(conversion.m_from.m_itemData.m_shared.m_name, -1, false);
-            if (item != null)
-            {
-                return item;
-            }
-        }
-        return null;
-    }
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) => inventory.FirstOf(m_conversion.Select(c => c.m_from));
 
     public ItemConversion GetItemConversion(string itemName)
     {
