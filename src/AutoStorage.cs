@@ -444,9 +444,9 @@ internal static class AutoStorage {
                 ItemDrop.ItemData batch = item.m_itemData.Clone();
                 batch.m_stack = remaining;
                 // The count before and after tells how much the chest actually took.
-                int before = chest.CountItems(kind);
+                int before = chest.CountItems(kind, -1, false);
                 chest.AddItem(batch);
-                remaining -= chest.CountItems(kind) - before;
+                remaining -= chest.CountItems(kind, -1, false) - before;
                 if (remaining <= 0) {
                     break;
                 }

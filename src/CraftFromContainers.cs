@@ -242,6 +242,7 @@ internal static class CraftFromContainers {
     // What the player's own inventory lacks of each required item, or null when nothing is lacking.
     private static Dictionary<string, int>? Missing(Player player, Piece.Requirement[] requirements, int qualityLevel, int itemQuality, int multiplier) {
         Dictionary<string, int>? missing = null;
+        var needed = new Dictionary<string, int>();
         CraftingStation station = player.GetCurrentCraftingStation();
         Inventory inventory = player.GetInventory();
         foreach (Piece.Requirement requirement in requirements) {
@@ -252,8 +253,12 @@ internal static class CraftFromContainers {
             if (!requirement.m_resItem) continue;
             string name = requirement.m_resItem.m_itemData.m_shared.m_name;
             // Example: an amount of 5 per level, a multiplier of 2 and 4 in the inventory leave 6
-            // lacking. When two requirements name the same item, their lacks add up.
-            int lacking = requirement.GetAmount(qualityLevel) * multiplier - inventory.CountItems(name, itemQuality, true);
+            // lacking. When two requirements name the same item, the inventory counts only beyond
+            // what the earlier ones needed, so their lacks add up.
+            int amount = requirement.GetAmount(qualityLevel) * multiplier;
+            needed.TryGetValue(name, out int before);
+            needed[name] = before + amount;
+            int lacking = amount - Mathf.Max(0, inventory.CountItems(name, itemQuality, true) - before);
             if (lacking <= 0) continue;
             missing ??= new Dictionary<string, int>();
             missing.TryGetValue(name, out int counted);

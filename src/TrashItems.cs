@@ -43,9 +43,9 @@ internal static class TrashItems
     {
         var gui = InventoryGui.instance;
         var player = Player.m_localPlayer;
-        // Only one confirmation at a time: a pending request or a popup still on the stack blocks
-        // a second one, and there must be an active drag.
-        if (!_enabled.Value || gui == null || player == null || _pending != null || Asking() || DragGo.Invoke(gui) == null)
+        // Only one confirmation at a time: a popup still on the stack blocks a second one, and
+        // there must be an active drag.
+        if (!_enabled.Value || gui == null || player == null || Asking() || DragGo.Invoke(gui) == null)
         {
             return;
         }

@@ -395,6 +395,23 @@ public class AutoStorageTests : IDisposable
     }
 
     [Fact]
+    public void ADropOfALowerWorldLevelIsCollectedOnce()
+    {
+        var smelter = Smelter(0);
+        var output = Chest(-2);
+        Link(_out, smelter, output);
+        var drop = ItemDrop.DropItem(Stack("Copper", 6), 6, new Vector3(0, 0, 1), Quaternion.identity);
+        Game.m_worldLevel = 1;
+        try
+        {
+            for (int i = 0; i < 3; i++) { Time.time += 60; smelter.UpdateSmelter(); }
+        }
+        finally { Game.m_worldLevel = 0; }
+        Assert.Equal(6, Count(output, "Copper"));
+        Assert.True(drop == null);
+    }
+
+    [Fact]
     public void ChestsOfOtherPeersAreAskedForAndHandedOverWhenFree()
     {
         var smelter = Smelter(0);

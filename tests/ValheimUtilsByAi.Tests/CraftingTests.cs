@@ -126,6 +126,23 @@ public class CraftingTests
     }
 
     [Fact]
+    public void TwoRequirementsOfOneItemTakeBothLacksFromChests()
+    {
+        var tar = Item("Tar");
+        _gui.Show(null);
+        _gui.SetRecipe(new Recipe { m_item = Item("Club", 1), m_resources = new[] { Req(tar, 4), Req(tar, 3) } }, null);
+        _gui.m_craftDuration = 1f;
+        Give(_p.GetInventory(), "Tar", 3);
+        var chest = Chest(3, 0);
+        Give(chest.GetInventory(), "Tar", 12);
+        _gui.OnCraftPressed();
+        Frame();
+        Assert.Equal(1, Count(_p.GetInventory(), "Club"));
+        Assert.Equal(0, Count(_p.GetInventory(), "Tar"));
+        Assert.Equal(8, Count(chest.GetInventory(), "Tar"));
+    }
+
+    [Fact]
     public void CraftFromContainersAsksForOtherPeersChestAndReportsItBusy()
     {
         ClubRecipe(10);

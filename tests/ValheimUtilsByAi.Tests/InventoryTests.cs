@@ -361,6 +361,18 @@ public class InventoryTests
     }
 
     [Fact]
+    public void ATrashQuestionPoppedWithoutAnAnswerIsAskedAgain()
+    {
+        var bones = Put(Bag, Item("bones", 12), 1, 1);
+        Trash(bones, 12, true);
+        UnifiedPopup.Pop();
+        Trash(bones, 12, true);
+        Assert.NotNull(Asked());
+        Asked().PressYes();
+        Assert.False(Bag.ContainsItem(bones));
+    }
+
+    [Fact]
     public void AltRightClickLikesWithGoldBorderAndTooltip()
     {
         var wood = Put(Bag, Item("wood", 20), 1, 1);
