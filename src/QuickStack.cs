@@ -110,10 +110,8 @@ namespace ValheimUtilsByAi.Features
         /// <summary> The quick stack key. With a chest open that chest only, nothing open: nearby chests. </summary>
         private static void Run()
         {
-            var gui = InventoryGui.instance;
-            // The key checks IsContainerOpen, but StackIntoOpenChest does nothing when OpenChest
-            // is null, for example with a tombstone open.
-            if (gui != null && gui.IsContainerOpen())
+            // A tombstone or a chest that is not owned counts as nothing open, as for the buttons.
+            if (OpenChest() != null)
                 StackIntoOpenChest();
             else
                 StackNearby();

@@ -52,8 +52,7 @@ internal static class Restock {
 
     // With a chest open, restock from that chest; otherwise from nearby ones.
     private static void Run() {
-        InventoryGui? inventory = InventoryGui.instance;
-        if (inventory != null && inventory.IsContainerOpen()) {
+        if (QuickStack.OpenChest() != null) {
             RestockFromOpenChest();
         } else {
             RestockNearby();

@@ -192,8 +192,7 @@ internal static class SortItems {
                 return;
             }
 
-            InventoryGui? inventory = InventoryGui.instance;
-            if (inventory != null && inventory.IsContainerOpen()) {
+            if (QuickStack.OpenChest() != null) {
                 SortOpenChest();
             } else {
                 SortInventory();

@@ -33,7 +33,7 @@ internal static class StationBuildRange {
     }
 
     private static void Prefix(CraftingStation __instance, out float __state) {
-        // The vanilla range is kept in the state for the postfix and the finalizer.
+        // The vanilla range is kept in the state for the finalizer.
         __state = __instance.m_rangeBuild;
         if (!_enabled.Value) {
             return;
@@ -49,17 +49,17 @@ internal static class StationBuildRange {
     }
 
     // Once the extensions are counted anew, the effect area is sized to the
-    // vanilla range plus the bonus from the extensions.
-    private static void Postfix(CraftingStation __instance, float __state) {
+    // raised range plus the bonus from the extensions.
+    private static void Postfix(CraftingStation __instance) {
         // A timer of 0 means the extensions were just counted again; at other times the area stays
         // as it is.
         if (UpdateExtensionTimer(__instance) != 0f) {
             return;
         }
 
-        // The range here is the vanilla one in the state, for example 20 plus 2 extensions at 4 m
-        // gives a radius of 28.
-        float range = __state + __instance.GetExtentionCount() * __instance.m_extraRangePerLevel;
+        // The range here is still the one the prefix raised (the finalizer puts it back later), for
+        // example 100 plus 2 extensions at 4 m gives a radius of 108.
+        float range = __instance.m_rangeBuild + __instance.GetExtentionCount() * __instance.m_extraRangePerLevel;
         Collider area = __instance.m_effectAreaCollider;
         // Only sphere and capsule areas have a radius; other collider shapes keep their size.
         switch (area) {

@@ -204,14 +204,14 @@ public class BuildingTests
     }
 
     [Fact]
-    public void StationBuildRange_RangeIsAtLeastTheSettingAndAreaIsVanillaPlusBonus()
+    public void StationBuildRange_RangeAndAreaAreAtLeastTheSettingPlusBonus()
     {
         var area = new GameObject("area").AddComponent<SphereCollider>();
         CraftingStation station = Station(Vector3.zero, area: area);
         Extension("piece_workbench_ext1", station, new Vector3(2f, 0f, 0f));
         Extension("piece_workbench_ext2", station, new Vector3(-2f, 0f, 0f));
         station.Update();
-        Assert.Equal(28f, area.radius);
+        Assert.Equal(108f, area.radius);
         Assert.Equal(20f, station.m_rangeBuild);
         Assert.Same(station, CraftingStation.HaveBuildStationInRange("$piece_workbench", new Vector3(105f, 0f, 0f)));
         Assert.Null(CraftingStation.HaveBuildStationInRange("$piece_workbench", new Vector3(110f, 0f, 0f)));
