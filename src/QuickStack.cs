@@ -19,8 +19,8 @@ namespace ValheimUtilsByAi.Features
         /// <summary> How long to wait for chests the server still has to open before storing into what we have. </summary>
         private const float ChestTimeout = 2f;
 
-        private static readonly HarmonyLib.AccessTools.FieldRef<InventoryGui, Container> CurrentContainer =
-            HarmonyLib.AccessTools.FieldRefAccess<InventoryGui, Container>("m_currentContainer");
+        private static readonly AccessTools.FieldRef<InventoryGui, Container> CurrentContainer =
+            AccessTools.FieldRefAccess<InventoryGui, Container>("m_currentContainer");
         private static readonly Action<InventoryGui, ItemDrop.ItemData, Inventory, int> SetupDragItem =
             AccessTools.MethodDelegate<Action<InventoryGui, ItemDrop.ItemData, Inventory, int>>(
                 AccessTools.Method(typeof(InventoryGui), "SetupDragItem"));
@@ -64,11 +64,11 @@ namespace ValheimUtilsByAi.Features
         private static ConfigEntry<KeyboardShortcut> _key = null!;
         private static ConfigEntry<float> _radius = null!;
 
-        private static readonly HarmonyLib.AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> HiddenLeftItem =
-            HarmonyLib.AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_hiddenLeftItem");
+        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> HiddenLeftItem =
+            AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_hiddenLeftItem");
 
-        private static readonly HarmonyLib.AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> HiddenRightItem =
-            HarmonyLib.AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_hiddenRightItem");
+        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> HiddenRightItem =
+            AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_hiddenRightItem");
 
         private sealed class PanelButton
         {
@@ -205,13 +205,9 @@ namespace ValheimUtilsByAi.Features
                     MergeStacks(chest, item => !LikedItems.IsLiked(chest, item), item => true);
             }
 
-            #region message
-
             string what = total == 0 ? (everything ? "Nothing to store" : "Nothing to quick stack")
                 : moved == total ? $"Stored {Items(total)}" : $"Stored {moved} of {Items(total)}";
             player.Message(MessageHud.MessageType.Center, what + Busy(busy));
-
-            #endregion message
 
             RefreshCrafting();
             return moved;
@@ -228,15 +224,9 @@ namespace ValheimUtilsByAi.Features
         internal static bool CanMove(Player player, ItemDrop.ItemData item)
         {
             return
-            #region predicate-value
             item.m_gridPos.y > 0 && item.m_gridPos.y < PlayerRows(player) &&
-            #endregion predicate-value
-            #region predicate-value
             !IsEquipped(player, item) && !item.m_shared.m_questItem &&
-            #endregion predicate-value
-            #region predicate-value
             !LikedItems.IsLiked(player.GetInventory(), item);
-            #endregion predicate-value
         }
 
         /// <summary> How many rows of the player inventory are usable: the invrows key if set, else all of them. </summary>
@@ -252,12 +242,8 @@ namespace ValheimUtilsByAi.Features
 
         /// <summary> Worn, in a hand(s) or hidden weapon slot. </summary>
         internal static bool IsEquipped(Player player, ItemDrop.ItemData item) =>
-            #region predicate-value
             item.m_equipped || player.IsItemEquiped(item) ||
-            #endregion predicate-value
-            #region predicate-value
             ReferenceEquals(HiddenLeftItem(player), item) || ReferenceEquals(HiddenRightItem(player), item);
-            #endregion predicate-value
 
         /// <summary> A stacking copy of the other, down to name, quality and world level. </summary>
         internal static bool SameStack(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
@@ -403,7 +389,6 @@ namespace ValheimUtilsByAi.Features
         /// <summary> Runs <paramref name="run"/> once the <paramref name="chests"/> are <see cref="CraftFromContainers.IsOwned"/>, asks the server for the ones that are not. </summary>
         internal static void WithChests(List<Container> chests, Action<List<Container>, int> run)
         {
-            #region do not run if _job is set
             // Only one job at a time. A second press while waiting is turned down rather than
             // queued.
             if (_job != null)
@@ -412,7 +397,6 @@ namespace ValheimUtilsByAi.Features
                     Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Still waiting for chests, try again");
                 return;
             }
-            #endregion do not run if _job is set
             var owned = new List<Container>();
             var waiting = new List<Container>();
             int busy = 0;
