@@ -54,25 +54,24 @@ internal static class SortItems {
             canGive: _ => true);
     }
 
-    // stays: keeps its slot and is not sorted <br/>
+    // stays: keeps its slot and is not sorted
     // canGive: may be merged into another stack, equipped items may not
     private static void Sort(Inventory inventory, int firstRow, int rows,
             Func<ItemDrop.ItemData, bool> stays, Func<ItemDrop.ItemData, bool> canGive) {
         QuickStack.CancelDrag();
         // Only a chest starts at row 0; the player's sort skips the hotbar row.
         bool inChest = firstRow == 0;
-        // partial stacks are merged first <br/>
+        // partial stacks are merged first
         // then the slots of the stacks that stay are marked taken
         QuickStack.MergeStacks(inventory, item => !stays(item) && canGive(item), item => inChest || !stays(item));
         int cols = inventory.GetWidth();
-        int height = rows;
-        bool[,] occupied = new bool[cols, height];
+        bool[,] occupied = new bool[cols, rows];
         foreach (ItemDrop.ItemData item in inventory.GetAllItems())
         {
             Vector2i pos = item.m_gridPos;
             // Items outside the sorted grid are skipped when slots are marked, so they can never
             // index past the array.
-            if (stays(item) && pos.x >= 0 && pos.x < cols && pos.y >= 0 && pos.y < height)
+            if (stays(item) && pos.x >= 0 && pos.x < cols && pos.y >= 0 && pos.y < rows)
             {
                 occupied[pos.x, pos.y] = true;
             }
@@ -86,7 +85,7 @@ internal static class SortItems {
         foreach (ItemDrop.ItemData item in moving)
         {
             // Free slots are filled in row order, moving past the slots of items that stay.
-            while (y < height && occupied[x, y])
+            while (y < rows && occupied[x, y])
             {
                 if (++x >= cols)
                 {
@@ -96,7 +95,7 @@ internal static class SortItems {
             }
 
             // If the slots run out, the remaining items keep their old positions.
-            if (y >= height)
+            if (y >= rows)
             {
                 break;
             }
