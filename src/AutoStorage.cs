@@ -832,7 +832,7 @@ internal static class AutoStorage {
             }
             ItemDrop.ItemData? cookable = needsOre ? TakeCookable(inputs, __instance, SmelterFindCookable) : null;
             if (cookable != null) {
-                SmelterQueueOre.Invoke(__instance, cookable.m_dropPrefab!.name, cookable.m_cheated);
+                SmelterQueueOre(__instance, cookable.m_dropPrefab!.name, cookable.m_cheated);
             }
         }
     }

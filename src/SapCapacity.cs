@@ -80,11 +80,11 @@ internal static class SapCapacity {
                 return true;
             }
 
-            ResourceRoot root = CollectorRoot.Invoke(__instance);
+            ResourceRoot root = CollectorRoot(__instance);
             if (root != null) {
                 // The root's owner brings its level up to date before it is
                 // read.
-                ZNetView rootView = RootView.Invoke(root);
+                ZNetView rootView = RootView(root);
                 if (rootView != null && rootView.IsOwner()) {
                     // Only the owner ticks the root, so its level is current before CanDrain reads
                     // it.
@@ -110,14 +110,14 @@ internal static class SapCapacity {
                 return;
             }
 
-            ResourceRoot root = CollectorRoot.Invoke(__instance);
+            ResourceRoot root = CollectorRoot(__instance);
             if (root == null) {
                 return;
             }
 
             // Room is the raised maximum less the current level, for example 50 less 12 leaves 38.
-            int room = __instance.m_maxLevel - CollectorView.Invoke(__instance).GetZDO().GetInt(ZDOVars.s_level);
-            ZNetView rootView = RootView.Invoke(root);
+            int room = __instance.m_maxLevel - CollectorView(__instance).GetZDO().GetInt(ZDOVars.s_level);
+            ZNetView rootView = RootView(root);
             // The owner takes all but the last sap of the root, so a level of 20.3 gives 21 - 1 =
             // 20; other clients take 1 at a time.
             int waiting = rootView != null && rootView.IsOwner()
@@ -161,7 +161,7 @@ internal static class SapCapacity {
                 return true;
             }
 
-            ZNetView nview = CollectorView.Invoke(__instance);
+            ZNetView nview = CollectorView(__instance);
             if (nview == null || !nview.IsValid()) {
                 return true;
             }

@@ -45,13 +45,13 @@ internal static class TrashItems
         var player = Player.m_localPlayer;
         // Only one confirmation at a time: a popup still on the stack blocks a second one, and
         // there must be an active drag.
-        if (!_enabled.Value || gui == null || player == null || Asking() || DragGo.Invoke(gui) == null)
+        if (!_enabled.Value || gui == null || player == null || Asking() || DragGo(gui) == null)
         {
             return;
         }
 
-        var item = DragItem.Invoke(gui);
-        var inventory = DragInventory.Invoke(gui);
+        var item = DragItem(gui);
+        var inventory = DragInventory(gui);
         // Only items dragged out of the local player's own inventory qualify; items dragged from a
         // chest fail here.
         if (item == null || inventory != player.GetInventory() || !inventory.ContainsItem(item))
@@ -78,7 +78,7 @@ internal static class TrashItems
 
         // The drag amount is clamped to 1..stack, so a zero or oversized value still names a real
         // count; dragging 5 of 20 gives 5.
-        var amount = Mathf.Clamp(DragAmount.Invoke(gui), 1, item.m_stack);
+        var amount = Mathf.Clamp(DragAmount(gui), 1, item.m_stack);
         // The drag is cancelled before the popup so the item sits back in its slot while the
         // question is open.
         QuickStack.CancelDrag();

@@ -96,7 +96,7 @@ internal static class VehiclesOnMap
                 return; // nothing to search for yet (scene not filled, or no network)
             }
 
-            var sectors = ObjectsBySector.Invoke(__instance);
+            var sectors = ObjectsBySector(__instance);
             if (sectors == null)
             {
                 return;
@@ -210,7 +210,7 @@ internal static class VehiclesOnMap
             if (changed)
             {
                 // A moved pin has to be redrawn.
-                PinUpdateRequired.Invoke(__instance) = true;
+                PinUpdateRequired(__instance) = true;
             }
         }
 
