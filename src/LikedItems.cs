@@ -81,19 +81,19 @@ namespace ValheimUtilsByAi.Features
       // and no stack gets the extra reserve.
       if (reserved == 0 && keepOne)
       {
-        ItemDrop.ItemData other = null;
-        foreach (var o in inventory.GetAllItems())
+        ItemDrop.ItemData first = null;
+        foreach (var stack in inventory.GetAllItems())
         {
-          if (!QuickStack.SameStack(o, item))
+          if (!QuickStack.SameStack(stack, item))
             continue;
           // Returns 0 for every stack, including the liked one, since Reserved(item) above already
           // gave that stack its 1.
-          if (Reserved(o) > 0)
+          if (Reserved(stack) > 0)
             return 0;
-          if (other == null)
-            other = o;
+          if (first == null)
+            first = stack;
         }
-        if (other == item)
+        if (first == item)
           reserved = 1;
       }
       return reserved;
@@ -255,9 +255,9 @@ namespace ValheimUtilsByAi.Features
           var where = IsPlayerInventory(inventory) ? InInventory : InChest;
           // In a tombstone the player's likes are kept so they still apply once the items are
           // taken back.
-          var confirmed = where == InChest && InTombstone(gui, inventory);
+          var inTombstone = where == InChest && InTombstone(gui, inventory);
           var width = inventory.GetWidth();
-          var relike = false;
+          var unliked = false;
           foreach (var item in inventory.GetAllItems())
           {
             var flag = Flag(item);
@@ -265,10 +265,10 @@ namespace ValheimUtilsByAi.Features
               continue;
             if (flag != where)
             {
-              if (!confirmed)
+              if (!inTombstone)
               {
                 Unlike(item);
-                relike = true;
+                unliked = true;
               }
               continue;
             }
@@ -278,7 +278,7 @@ namespace ValheimUtilsByAi.Features
             if (index >= 0 && index < lit.Length)
               lit[index] = true;
           }
-          if (relike)
+          if (unliked)
             inventory.m_onChanged?.Invoke();
         }
         for (var i = 0; i < lit.Length; i++)
