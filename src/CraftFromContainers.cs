@@ -387,7 +387,7 @@ internal static class CraftFromContainers {
             if (__instance.GetComponentInParent<Ship>() != null || __instance.GetComponentInParent<Incinerator>() != null)
                 return;
             // Troughs are told apart only by the prefix of their object name.
-            if (__instance.name.StartsWith("FeedingTrough", StringComparison.Ordinal))
+            if (__instance.name.StartsWith(FeedingTrough.TroughPrefab, StringComparison.Ordinal))
                 return;
             Chests.Add(__instance);
         }

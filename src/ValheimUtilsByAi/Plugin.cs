@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace ValheimUtilsByAi
 {
-    [BepInPlugin("mh.ValheimUtilsByAi", "ValheimUtilsByAi", "0.0.33")]
+    [BepInPlugin("mh.ValheimUtilsByAi", MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
     [BepInDependency(Jotunn.Main.ModGuid)]
     [BepInDependency("advize.PlantEasily", BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.ServerMustHaveMod, VersionStrictness.Patch)]
@@ -70,7 +70,7 @@ namespace ValheimUtilsByAi
             Features.ProtectCrops.Bind(Config);
             Features.NoLavaRocks.Bind(Config);
             new Harmony("mh.ValheimUtilsByAi").PatchAll(typeof(Plugin).Assembly);
-            Log.LogInfo("ValheimUtilsByAi 0.0.33 loaded");
+            Log.LogInfo($"{MyPluginInfo.PLUGIN_NAME} {MyPluginInfo.PLUGIN_VERSION} loaded");
         }
     }
 }
