@@ -590,7 +590,7 @@ internal static class AutoStorage {
             return;
         }
         _selectedPiece = pieceView;
-        player.Message(MessageHud.MessageType.Center, $"Selected, now click its " + Kind(direction) + " chest");
+        player.Message(MessageHud.MessageType.Center, "Selected, now click its " + Kind(direction) + " chest");
     }
 
     // With no piece selected: unlink the chest from every piece in range with links of that kind.

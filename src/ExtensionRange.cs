@@ -42,10 +42,9 @@ internal static class ExtensionRange
             __state = null!;
             if (!_enabled.Value)
                 return;
-            var extensions = AllExtensions;
             // Original ranges are kept in list order, so the finalizer restores them by index.
-            __state = new List<float>(extensions.Count);
-            foreach (var extension in extensions)
+            __state = new List<float>(AllExtensions.Count);
+            foreach (var extension in AllExtensions)
             {
                 __state.Add(extension.m_maxStationDistance);
                 // Max keeps extensions whose vanilla range already exceeds the setting; with a
@@ -58,12 +57,11 @@ internal static class ExtensionRange
         {
             if (__state is null)
                 return;
-            var extensions = AllExtensions;
             // Both counts bound the loop, so an extension added or removed during the call cannot
             // index past either list; a restore is then only correct for the entries that kept
             // their position.
-            for (var i = 0; i < __state.Count && i < extensions.Count; ++i)
-                extensions[i].m_maxStationDistance = __state[i];
+            for (var i = 0; i < __state.Count && i < AllExtensions.Count; ++i)
+                AllExtensions[i].m_maxStationDistance = __state[i];
         }
     }
 

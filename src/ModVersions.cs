@@ -31,7 +31,7 @@ namespace ValheimUtilsByAi.Features
       _enabled = config.Bind("Interface", "ModVersions", true,
           "Shows this mod's version and the number of installed mods under the game version in the main menu, and adds a Mods button there that lists every installed mod with its version.");
       // The config change applies right away while the main menu is open.
-      _enabled.SettingChanged += (_, __) => Apply();
+      _enabled.SettingChanged += (_, _) => Apply();
     }
 
     // Adds the version line to the menu label (or takes it out) and shows or hides the button.
@@ -41,7 +41,7 @@ namespace ValheimUtilsByAi.Features
       if (startup == null)
         return;
       // The same line is always removed before adding, so calling Apply again never doubles it.
-      var line = "\n" + $"{MyPluginInfo.PLUGIN_NAME} {MyPluginInfo.PLUGIN_VERSION} ({Chainloader.PluginInfos.Count} mods)";
+      var line = $"\n{MyPluginInfo.PLUGIN_NAME} {MyPluginInfo.PLUGIN_VERSION} ({Chainloader.PluginInfos.Count} mods)";
       var label = startup.m_versionLabel;
       label.text = label.text.Replace(line, "") + (_enabled.Value ? line : "");
       if (_button != null)
