@@ -575,9 +575,9 @@ internal static class AutoStorage {
         // A processing piece: select it to be linked by clicking a chest, or clear the selection.
         ZNetView? pieceView = LinkablePiece(go, direction);
         if (pieceView == null || !pieceView.IsValid()) {
-            bool tool = direction == Direction.Input && LinkablePiece(go, Direction.Output) != null;
+            bool outputOnly = direction == Direction.Input && LinkablePiece(go, Direction.Output) != null;
             player.Message(MessageHud.MessageType.Center,
-                tool ? "This piece takes no input" : "Not a processing piece or chest");
+                outputOnly ? "This piece takes no input" : "Not a processing piece or chest");
             return;
         }
         if (_selectedPiece == pieceView) {

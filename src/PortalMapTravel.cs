@@ -339,10 +339,10 @@ internal static class PortalMapTravel
                     pin.m_uiElement.SetAsLastSibling();
                 }
 
-                RectTransform? name = pin.m_NamePinData?.PinNameRectTransform;
-                if (name != null)
+                RectTransform? label = pin.m_NamePinData?.PinNameRectTransform;
+                if (label != null)
                 {
-                    name.SetAsLastSibling();
+                    label.SetAsLastSibling();
                 }
             }
         }
